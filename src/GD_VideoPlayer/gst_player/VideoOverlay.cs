@@ -4,7 +4,6 @@ using System.Text;
 using System.Drawing;
 using System.IO;
 using Svg;
-using GimbalControlPlugin;
 
 namespace GD_VideoPlayer.gst_player
 {

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using GD_VideoPlayer.gst_player;
+using GDVideoPlayerCommon;
+
+namespace GD_VideoPlayer
+{
+    public class MainForm : Form
+    {
+        private readonly VideoControl videoControl;
+        private readonly ToolStripButton recordButton;
+
+        public MainForm(Options options)
+        {
+            this.Text = "GD_VideoPlayer";
+            if (options.Width.HasValue)
+            {
+                this.Width = options.Width.Value;
+            }
+            if (options.Height.HasValue)
+            {
+                this.Height = options.Height.Value;
+            }
+
+            videoControl = new VideoControl { Dock = DockStyle.Fill };
+
+            ToolStripButton snapshotButton = new ToolStripButton("Snapshot");
+            snapshotButton.Click += (s, e) => TakeSnapshot();
+
+            // The button follows RecordStateChanged, so it shows whether recording really runs.
+            recordButton = new ToolStripButton("Record") { CheckOnClick = true };
+            recordButton.Click += (s, e) =>
+            {
+                if (recordButton.Checked)
+                {
+                    videoControl.RecordEnable();
+                }
+                else
+                {
+                    videoControl.RecordDisable();
+                }
+            };
+            videoControl.RecordStateChanged += (s, recording) =>
+            {
+                recordButton.Checked = recording;
+                videoControl.SetRecordState(recording);
+            };
+
+            ToolStripButton hudButton = new ToolStripButton("HUD") { CheckOnClick = true, Checked = videoControl.DrawHUD };
+            hudButton.CheckedChanged += (s, e) => videoControl.DrawHUD = hudButton.Checked;
+            ToolStripButton overlayButton = new ToolStripButton("Overlay") { CheckOnClick = true, Checked = videoControl.DrawOverlay };
+            overlayButton.CheckedChanged += (s, e) => videoControl.DrawOverlay = overlayButton.Checked;
+
+            ToolStrip toolStrip = new ToolStrip();
+            toolStrip.Items.AddRange(new ToolStripItem[] { snapshotButton, recordButton, hudButton, overlayButton });
+
+            // The control that fills is added first, so the docked tool strip keeps the top edge.
+            this.Controls.Add(videoControl);
+            this.Controls.Add(toolStrip);
+        }
+
+        private void TakeSnapshot()
+        {
+            OverlayState state = videoControl.GetOverlayState();
+            string fileName = Path.Combine(ConnectionManager.GetRecordingsPath, "snap_" + DateTime.Now.ToString("yyyy-MM-dd-HH_mm_ss") + ".png");
+            videoControl.TakeSnapshot(fileName, state.uavLat, state.uavLon, state.uavAlt);
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System.Linq;
+using System.Windows.Forms;
+using CommandLine;
+using GD_VideoPlayer.gst_player;
+using Xunit;
+
+namespace GD_VideoPlayer.Tests
+{
+    public class StartTests
+    {
+        private static Options Parse(params string[] args)
+        {
+            Options options = null;
+            new Parser().ParseArguments<Options>(args).WithParsed(o => options = o);
+            return options;
+        }
+
+        [Fact]
+        public void ArgumentsOpenTheWindowWithTheToolbarAndTheVideoControl()
+        {
+            using (MainForm form = new MainForm(Parse("-w", "640", "-h", "480")))
+            {
+                Assert.Equal(640, form.Width);
+                Assert.Equal(480, form.Height);
+                Assert.Equal(DockStyle.Fill, form.Controls.OfType<VideoControl>().Single().Dock);
+                ToolStrip toolStrip = form.Controls.OfType<ToolStrip>().Single();
+                Assert.Equal(new[] { "Snapshot", "Record", "HUD", "Overlay" }, toolStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+            }
+        }
+
+        [Fact]
+        public void AVpcPathOrConnectAutoConnects()
+        {
+            Assert.True(Parse("link.VPC").ShouldAutoConnect);
+            Assert.True(Parse("--connect").ShouldAutoConnect);
+            Assert.False(Parse("link.txt").ShouldAutoConnect);
+            Assert.Null(Parse("-w", "wide"));
+        }
+    }
+}
