@@ -272,8 +272,7 @@ namespace GLib
 
         [DllImport(GLibLib)] internal static extern void g_free(IntPtr mem);
         [DllImport(GLibLib)] internal static extern void g_error_free(IntPtr error);
-        [DllImport(GLibLib)] internal static extern IntPtr g_main_loop_new(IntPtr context, bool isRunning);
-        [DllImport(GLibLib)] internal static extern void g_main_loop_run(IntPtr loop);
+        [DllImport(GLibLib)] internal static extern bool g_main_context_iteration(IntPtr context, bool mayBlock);
         [DllImport(GObjectLib)] internal static extern IntPtr g_object_ref(IntPtr obj);
         [DllImport(GObjectLib)] internal static extern IntPtr g_object_ref_sink(IntPtr obj);
         [DllImport(GObjectLib)] internal static extern void g_object_unref(IntPtr obj);

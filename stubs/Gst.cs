@@ -255,7 +255,8 @@ namespace Gst
 
         /// <summary>
         /// The signal watch lives in GLib's default main context, which nothing else iterates in
-        /// a Windows Forms program, so a background thread runs a main loop on it.
+        /// a Windows Forms program, so a background thread dispatches it. It waits in managed
+        /// code, since Mono cannot end a thread blocked in native code when the program exits.
         /// </summary>
         public void AddSignalWatch()
         {
@@ -264,10 +265,20 @@ namespace Gst
             {
                 if (!mainLoopRunning)
                 {
-                    IntPtr loop = GLib.Native.g_main_loop_new(IntPtr.Zero, false);
-                    new System.Threading.Thread(() => GLib.Native.g_main_loop_run(loop)) { IsBackground = true, Name = "GLibMainLoop" }.Start();
+                    new System.Threading.Thread(DispatchMainContext) { IsBackground = true, Name = "GLibMainContext" }.Start();
                     mainLoopRunning = true;
                 }
+            }
+        }
+
+        private static void DispatchMainContext()
+        {
+            while (true)
+            {
+                while (GLib.Native.g_main_context_iteration(IntPtr.Zero, false))
+                {
+                }
+                System.Threading.Thread.Sleep(20);
             }
         }
 

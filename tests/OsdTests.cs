@@ -1,11 +1,9 @@
 using GD_VideoPlayer.gst_player;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace GD_VideoPlayer.Tests
 {
-    public class OsdTests
+    public class OsdTests : PlayerTest
     {
         [Fact]
         public void SettersStandInTheSvgThatTheOverlayBuilds()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace GD_VideoPlayer.Tests
 {
-    public class StartTests
+    public class StartTests : PlayerTest
     {
         private static Options Parse(params string[] args)
         {
@@ -24,7 +24,7 @@ namespace GD_VideoPlayer.Tests
                 Assert.Equal(480, form.Height);
                 Assert.Equal(DockStyle.Fill, form.Controls.OfType<VideoControl>().Single().Dock);
                 ToolStrip toolStrip = form.Controls.OfType<ToolStrip>().Single();
-                Assert.Equal(new[] { "Snapshot", "Record", "HUD", "Overlay" }, toolStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+                Assert.Equal(new[] { "Connect", "Snapshot", "Record", "HUD", "Overlay" }, toolStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
             }
         }
 

@@ -9,6 +9,7 @@ namespace GD_VideoPlayer
     public class MainForm : Form
     {
         private readonly VideoControl videoControl;
+        private readonly ConnectionManager connectionManager = new ConnectionManager();
         private readonly ToolStripButton recordButton;
 
         public MainForm(Options options)
@@ -23,7 +24,15 @@ namespace GD_VideoPlayer
                 this.Height = options.Height.Value;
             }
 
+            if (options.HasValidVpcFile)
+            {
+                connectionManager.LoadVpcFile(options.VpcFile);
+            }
+
             videoControl = new VideoControl { Dock = DockStyle.Fill };
+
+            ToolStripButton connectButton = new ToolStripButton("Connect");
+            connectButton.Click += (s, e) => connectionManager.Connect(videoControl);
 
             ToolStripButton snapshotButton = new ToolStripButton("Snapshot");
             snapshotButton.Click += (s, e) => TakeSnapshot();
@@ -53,11 +62,16 @@ namespace GD_VideoPlayer
             overlayButton.CheckedChanged += (s, e) => videoControl.DrawOverlay = overlayButton.Checked;
 
             ToolStrip toolStrip = new ToolStrip();
-            toolStrip.Items.AddRange(new ToolStripItem[] { snapshotButton, recordButton, hudButton, overlayButton });
+            toolStrip.Items.AddRange(new ToolStripItem[] { connectButton, snapshotButton, recordButton, hudButton, overlayButton });
 
             // The control that fills is added first, so the docked tool strip keeps the top edge.
             this.Controls.Add(videoControl);
             this.Controls.Add(toolStrip);
+
+            if (options.ShouldAutoConnect)
+            {
+                this.Shown += (s, e) => connectionManager.Connect(videoControl);
+            }
         }
 
         private void TakeSnapshot()

@@ -171,6 +171,7 @@ namespace GD_VideoPlayer.gst_player
             this.WindowHandle = renderSurfaceHandler;
             this.InitializeOutputBuffer();
             this.IsInitialized = true;
+            SetPipeline(gstPipeline, true);
         }
 
         /// <summary>
@@ -738,8 +739,9 @@ namespace GD_VideoPlayer.gst_player
         }
         /// <summary>
         /// Tears down any existing pipeline, parses the new one, then looks up the elements found
-        /// by name: "appsink", "recvalve", "recfilesink", "demux" and the probe targets. After that
-        /// it installs bus handlers and starts playback. Recording always ends up off afterwards.
+        /// by name: "appsink", "source", "overlay", "recvalve", "recfilesink", "demux" and the
+        /// probe targets. After that it installs bus handlers and starts playback. Recording
+        /// always ends up off afterwards.
         /// </summary>
         public void SetPipeline(string gstPipeline, bool initialInit)
         {
@@ -909,6 +911,24 @@ namespace GD_VideoPlayer.gst_player
                 Dbg.WriteLine("[SetPipeline] AppSink setup exception: " + ex);
                 System.Windows.Forms.MessageBox.Show(
                     "Wrong pipeline definition. Missing 'appsink name=appsink' as output.");
+            }
+
+            // ---------- APPSRC / OVERLAY ----------
+            try
+            {
+                Gst.Element sourceEl = ((Gst.Bin)_pipeline).GetByName("source");
+                if (sourceEl == null)
+                    Dbg.WriteLine("[SetPipeline] appsrc named 'source' not found");
+                else
+                    AppSource = new Gst.App.AppSrc(sourceEl.Handle);
+
+                mSvgOverlay = ((Gst.Bin)_pipeline).GetByName("overlay");
+                if (mSvgOverlay == null)
+                    Dbg.WriteLine("[SetPipeline] overlay named 'overlay' not found");
+            }
+            catch (Exception ex)
+            {
+                Dbg.WriteLine("[SetPipeline] AppSrc/overlay setup exception: " + ex);
             }
 
             // ---------- RECORDING ELEMENTS ----------

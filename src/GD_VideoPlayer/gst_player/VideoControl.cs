@@ -75,7 +75,7 @@ namespace GD_VideoPlayer.gst_player
         {
             // This pipeline is used, and written back to disk, when pipeline.cfg is missing or
             // empty. A non-empty file is always used exactly as written.
-            string defaultConfig = "appsrc name=source is-live=true format=time !  application/x-rtp, media=video, clock-rate=90000 ! rtpjitterbuffer ! rtpmp2tdepay ! decodebin ! videoconvert ! autovideosink sync=false";
+            string defaultConfig = "appsrc name=source is-live=true format=time !  application/x-rtp, media=video, clock-rate=90000, encoding-name=MP2T ! rtpjitterbuffer ! rtpmp2tdepay ! tee name=ts ! queue ! valve name=recvalve drop=true ! filesink name=recfilesink async=false  ts. ! queue ! tsdemux name=demux ! decodebin ! videoconvert ! rsvgoverlay name=overlay ! tee name=video ! queue ! videoconvert ! autovideosink sync=false  video. ! queue ! videoconvert ! video/x-raw, format=BGRA ! appsink name=appsink";
             string pipConfig = getConfigPath("pipeline.cfg");
             if (File.Exists(pipConfig))
             {
