@@ -474,8 +474,8 @@ namespace GD_VideoPlayer.gst_player
 
             Image tagged_img = Image.FromStream(ms);
 
-            // AddProperty reuses an existing property item as a template, so the image read back
-            // from the stream must already carry at least one property item.
+            // AddProperty reuses an existing property item as a template, or makes a blank one
+            // when the image read back from the stream carries none.
             AddProperty(tagged_img, 0x0, 0x1, new byte[] { 0x2, 0x3, 0x0, 0x0 });
             AddProperty(tagged_img, 0x1, 0x2, new byte[] { (byte)latDirection, 0x00 });
             AddProperty(tagged_img, 0x2, 0x5, ConvertToRationalTriplet(lat));
@@ -533,12 +533,15 @@ namespace GD_VideoPlayer.gst_player
         }
         /// <summary>
         /// Property items have no public constructor, so an existing item from the image is taken,
-        /// its fields are overwritten and it is stored under the new id. The id, type, length and
-        /// value must all be set together.
+        /// or an uninitialized one is made when the image has none (under Mono a JPEG read back
+        /// from a stream has none). Its fields are overwritten and it is stored under the new id.
+        /// The id, type, length and value must all be set together.
         /// </summary>
         private static void AddProperty(System.Drawing.Image img, int id, short type, byte[] value)
         {
-            PropertyItem propItem = img.PropertyItems[0];
+            PropertyItem propItem = img.PropertyItems.Length > 0
+                ? img.PropertyItems[0]
+                : (PropertyItem)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PropertyItem));
             propItem.Id = id;
             propItem.Type = type;
             propItem.Len = value.Length;
@@ -547,10 +550,12 @@ namespace GD_VideoPlayer.gst_player
         }
 
         /// <summary>
-        /// Drops this object's native references on the pipeline objects.
+        /// Brings the pipeline to NULL, since GStreamer must not dispose a playing pipeline, then
+        /// drops this object's native references on the pipeline objects.
         /// </summary>
         public void Release()
         {
+            if (_pipeline != null) _pipeline.SetState(Gst.State.Null);
             if (AppSource != null) AppSource.Unref();
             if (AppSink != null) AppSink.Unref();
             if (_pipeline != null) _pipeline.Unref();
@@ -900,7 +905,9 @@ namespace GD_VideoPlayer.gst_player
                     AppSink.MaxBuffers = 1;
                     AppSink.Sync = false;
 
-                    // Hook lightweight handler (just notify resolution, nothing else)
+                    // Hook lightweight handler (just notify resolution, nothing else); each
+                    // pipeline reports its own first frame size.
+                    _resolutionPrimed = false;
                     AppSink.NewSample += OnNewSample;
 
                     Dbg.WriteLine("[SetPipeline] appsink configured: EmitSignals=false Drop=true MaxBuffers=1 Sync=false");
