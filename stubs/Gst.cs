@@ -294,34 +294,29 @@ namespace Gst
 
         public event EventHandler<MessageArgs> Message
         {
-            add
-            {
-                AddSignalHandler("message", value, true, raw =>
-                {
-                    using (Message message = new Message(raw, false))
-                    {
-                        GetSignalHandler<EventHandler<MessageArgs>>("message")?.Invoke(this, new MessageArgs(message));
-                    }
-                    return 0;
-                });
-            }
+            add { AddMessageHandler("message", value, message => new MessageArgs(message)); }
             remove { RemoveSignalHandler("message", value); }
         }
 
         public event EventHandler<SyncMessageArgs> SyncMessage
         {
-            add
-            {
-                AddSignalHandler("sync-message", value, true, raw =>
-                {
-                    using (Message message = new Message(raw, false))
-                    {
-                        GetSignalHandler<EventHandler<SyncMessageArgs>>("sync-message")?.Invoke(this, new SyncMessageArgs(message));
-                    }
-                    return 0;
-                });
-            }
+            add { AddMessageHandler("sync-message", value, message => new SyncMessageArgs(message)); }
             remove { RemoveSignalHandler("sync-message", value); }
+        }
+
+        /// <summary>
+        /// The message's wrapper is released when the handlers return.
+        /// </summary>
+        private void AddMessageHandler<T>(string signal, EventHandler<T> handler, Func<Message, T> makeArgs) where T : MessageArgs
+        {
+            AddSignalHandler(signal, handler, true, raw =>
+            {
+                using (Message message = new Message(raw, false))
+                {
+                    GetSignalHandler<EventHandler<T>>(signal)?.Invoke(this, makeArgs(message));
+                }
+                return 0;
+            });
         }
     }
 
