@@ -273,6 +273,7 @@ namespace GLib
         [DllImport(GLibLib)] internal static extern void g_free(IntPtr mem);
         [DllImport(GLibLib)] internal static extern void g_error_free(IntPtr error);
         [DllImport(GLibLib)] internal static extern bool g_main_context_iteration(IntPtr context, bool mayBlock);
+        [DllImport(GLibLib)] internal static extern void g_thread_pool_set_max_idle_time(uint interval);
         [DllImport(GObjectLib)] internal static extern IntPtr g_object_ref(IntPtr obj);
         [DllImport(GObjectLib)] internal static extern IntPtr g_object_ref_sink(IntPtr obj);
         [DllImport(GObjectLib)] internal static extern void g_object_unref(IntPtr obj);

@@ -84,6 +84,10 @@ namespace Gst
         public static void Init()
         {
             Native.gst_init(IntPtr.Zero, IntPtr.Zero);
+            // Mono waits at exit for every native thread that once called into managed code, and
+            // GLib keeps an idle pooled streaming thread for 15 s; one second lets the program end
+            // soon after its pipeline stops.
+            GLib.Native.g_thread_pool_set_max_idle_time(1000);
         }
     }
 

@@ -37,6 +37,31 @@ namespace GD_VideoPlayer.Tests
         }
 
         [Fact]
+        public void EveryReinitWhileConnectedGetsFramesIntoTheNewPipeline()
+        {
+            // At 8 Mbit/s datagrams arrive while each Reinit swaps the pipeline.
+            ConnectionManager connectionManager = new ConnectionManager { Address = "224.1.1.7", Port = 5107 };
+            using (new Sender("224.1.1.7", 5107, pattern: "snow", kbitPerSecond: 8000))
+            {
+                VideoControl videoControl = new VideoControl();
+                try
+                {
+                    connectionManager.Connect(videoControl);
+                    Assert.True(WaitFor(() => videoControl._FrameWidth == 320));
+                    for (int i = 0; i < 16; i++)
+                    {
+                        videoControl.Reinit();
+                        Assert.True(WaitFor(() => File.Exists(Snapshot(videoControl))), "no frame after Reinit " + (i + 1));
+                    }
+                }
+                finally
+                {
+                    Close(videoControl);
+                }
+            }
+        }
+
+        [Fact]
         public void VpcFileSetsAddressAndPortAndTheDefaultsStayWithoutIt()
         {
             ConnectionManager connectionManager = new ConnectionManager();

@@ -26,13 +26,6 @@ namespace GD_VideoPlayer.Tests
             return WaitFor(() => videoControl._FrameWidth == width && videoControl._FrameHeight == height);
         }
 
-        private static string Snapshot(VideoControl videoControl, double lat = 0, double lon = 0, double alt = 0)
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
-            videoControl.TakeSnapshot(path, lat, lon, alt);
-            return path;
-        }
-
         private static void AssertSolidColour(string png, int tolerance)
         {
             using (Bitmap bitmap = new Bitmap(png))

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using CommandLine;
@@ -26,6 +27,20 @@ namespace GD_VideoPlayer.Tests
                 ToolStrip toolStrip = form.Controls.OfType<ToolStrip>().Single();
                 Assert.Equal(new[] { "Connect", "Snapshot", "Record", "HUD", "Overlay" }, toolStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
             }
+        }
+
+        [Fact]
+        public void ClosingTheWindowStopsThePipeline()
+        {
+            File.WriteAllText(ConfigPath, "videotestsrc is-live=true ! video/x-raw, width=64, height=48, format=BGRA ! appsink name=appsink");
+            MainForm form = new MainForm(Parse());
+            VideoControl videoControl = form.Controls.OfType<VideoControl>().Single();
+            form.Show();
+            Assert.True(WaitFor(() => File.Exists(Snapshot(videoControl))));
+
+            form.Close();
+            // A stopped pipeline holds no last frame, so no snapshot is written.
+            Assert.False(File.Exists(Snapshot(videoControl)));
         }
 
         [Fact]

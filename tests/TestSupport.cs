@@ -43,6 +43,13 @@ namespace GD_VideoPlayer.Tests
             videoControl.Dispose();
         }
 
+        protected static string Snapshot(VideoControl videoControl, double lat = 0, double lon = 0, double alt = 0)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            videoControl.TakeSnapshot(path, lat, lon, alt);
+            return path;
+        }
+
         protected static bool WaitFor(Func<bool> condition, int timeoutMs = 15000)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -66,11 +73,11 @@ namespace GD_VideoPlayer.Tests
     {
         private readonly Process process;
 
-        public Sender(string group, int port, string udpsinkOptions = "auto-multicast=true")
+        public Sender(string group, int port, string udpsinkOptions = "auto-multicast=true", string pattern = "smpte", int kbitPerSecond = 2048)
         {
             process = Process.Start(new ProcessStartInfo("gst-launch-1.0",
-                "-q videotestsrc is-live=true ! video/x-raw,width=320,height=240,framerate=15/1 ! " +
-                "x264enc tune=zerolatency key-int-max=15 ! mpegtsmux ! rtpmp2tpay ! " +
+                $"-q videotestsrc is-live=true pattern={pattern} ! video/x-raw,width=320,height=240,framerate=15/1 ! " +
+                $"x264enc tune=zerolatency key-int-max=15 bitrate={kbitPerSecond} ! mpegtsmux ! rtpmp2tpay ! " +
                 $"udpsink host={group} port={port} {udpsinkOptions}")
             { UseShellExecute = false });
         }

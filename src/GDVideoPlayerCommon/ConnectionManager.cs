@@ -104,7 +104,17 @@ namespace GDVideoPlayerCommon
                 IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
                 while (true)
                 {
-                    videoControl.PushBuffer(client.Receive(ref remote));
+                    byte[] datagram = client.Receive(ref remote);
+                    // A push that fails, as one may while the control swaps its pipeline, drops
+                    // that datagram alone; only the socket ends the loop.
+                    try
+                    {
+                        videoControl.PushBuffer(datagram);
+                    }
+                    catch (Exception ex)
+                    {
+                        Dbg.WriteLine("[CONN] datagram dropped: " + ex.Message);
+                    }
                 }
             }
             catch (Exception ex)

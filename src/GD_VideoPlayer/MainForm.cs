@@ -68,6 +68,10 @@ namespace GD_VideoPlayer
             this.Controls.Add(videoControl);
             this.Controls.Add(toolStrip);
 
+            // Stopping the pipeline ends its streaming threads, which would otherwise keep the
+            // process running after the window has closed.
+            this.FormClosing += (s, e) => videoControl.SetPipelineState(Gst.State.Null);
+
             if (options.ShouldAutoConnect)
             {
                 this.Shown += (s, e) => connectionManager.Connect(videoControl);

@@ -551,12 +551,14 @@ namespace GD_VideoPlayer.gst_player
 
         /// <summary>
         /// Brings the pipeline to NULL, since GStreamer must not dispose a playing pipeline, then
-        /// drops this object's native references on the pipeline objects.
+        /// drops this object's native references on the pipeline objects. The app source is
+        /// cleared too, so a push that arrives before the next pipeline is refused.
         /// </summary>
         public void Release()
         {
             if (_pipeline != null) _pipeline.SetState(Gst.State.Null);
             if (AppSource != null) AppSource.Unref();
+            AppSource = null;
             if (AppSink != null) AppSink.Unref();
             if (_pipeline != null) _pipeline.Unref();
             if (GstBus != null) GstBus.Unref();
