@@ -2,9 +2,22 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 
 public static class MulticastInterfaceDetector
 {
+    // Linux hands a socket bound to the wildcard the datagrams of every group joined on the host,
+    // on any adapter and by any socket, while IP_MULTICAST_ALL is on, as it is by default. Among
+    // sockets that share the port through SO_REUSEPORT, which ReuseAddress also sets there, it
+    // gives each datagram to one of them, whichever group and adapter that one joined.
+    private const int IPPROTO_IP = 0;
+    private const int IP_MULTICAST_ALL = 49;
+    private const int SOL_SOCKET = 1;
+    private const int SO_REUSEPORT = 15;
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int setsockopt(int socket, int level, int optionName, ref int optionValue, int optionLength);
+
     /// <summary>
     /// Detects the network interface that receives multicast traffic.
     /// </summary>
@@ -36,9 +49,16 @@ public static class MulticastInterfaceDetector
                         // the player's own socket, without an address-in-use error.
                         udpClient.ExclusiveAddressUse = false;
                         udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                        if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                        {
+                            int off = 0;
+                            setsockopt((int)udpClient.Client.Handle, IPPROTO_IP, IP_MULTICAST_ALL, ref off, sizeof(int));
+                            setsockopt((int)udpClient.Client.Handle, SOL_SOCKET, SO_REUSEPORT, ref off, sizeof(int));
+                        }
                         udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, port));
-                        // Joining through this adapter's own IPv4 address is what ties any
-                        // received packet to this interface.
+                        // Joining through this adapter's own IPv4 address, with IP_MULTICAST_ALL and
+                        // SO_REUSEPORT off on Linux before the bind, is what ties any received
+                        // packet to this interface.
                         udpClient.JoinMulticastGroup(mcastIp, addr.Address);
                         // Receive blocks at most this long, so a silent adapter costs one timeout
                         // per IPv4 address before the next is tried.

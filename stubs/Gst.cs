@@ -140,6 +140,14 @@ namespace Gst
             return new Object(raw, owned);
         }
 
+        /// <summary>
+        /// Takes one more native reference, owned by the returned wrapper.
+        /// </summary>
+        public Object Ref()
+        {
+            return Wrap(Handle, false);
+        }
+
         public string Name
         {
             get { return GLib.Native.Utf8(Native.gst_object_get_name(Handle), true); }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using GD_VideoPlayer.gst_player;
 using GDVideoPlayerCommon;
 using Xunit;
@@ -82,6 +84,17 @@ namespace GD_VideoPlayer.Tests
             {
                 NetworkInterface netIf = MulticastInterfaceDetector.DetectInterface("224.1.1.4", 5104, 1000);
                 Assert.Equal("gdv0", netIf?.Name);
+
+                // A socket that joined the group on gdv0, as the player's own does, lets the packets
+                // into the host there; the probe joined on gdv1 must not take them.
+                using (UdpClient player = new UdpClient())
+                {
+                    player.ExclusiveAddressUse = false;
+                    player.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    player.Client.Bind(new IPEndPoint(IPAddress.Any, 5104));
+                    player.JoinMulticastGroup(IPAddress.Parse("224.1.1.4"), IPAddress.Parse("10.77.0.1"));
+                    Assert.Equal("gdv0", MulticastInterfaceDetector.DetectInterface("224.1.1.4", 5104, 1000)?.Name);
+                }
             }
         }
 

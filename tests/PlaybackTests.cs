@@ -26,9 +26,9 @@ namespace GD_VideoPlayer.Tests
             return WaitFor(() => videoControl._FrameWidth == width && videoControl._FrameHeight == height);
         }
 
-        private static void AssertSolidColour(string png, int tolerance)
+        private static void AssertSolidColour(string path, int tolerance)
         {
-            using (Bitmap bitmap = new Bitmap(png))
+            using (Bitmap bitmap = new Bitmap(path))
             {
                 Assert.Equal(new Size(64, 48), bitmap.Size);
                 foreach (Point p in new[] { new Point(0, 0), new Point(33, 25), new Point(63, 47) })
@@ -69,8 +69,11 @@ namespace GD_VideoPlayer.Tests
             {
                 videoControl.Reinit(string.Format(SolidColour, "BGRA"));
                 Assert.True(WaitForSize(videoControl, 64, 48));
-                // The geotagged image is re-encoded as JPEG first, so the colours move a little.
-                AssertSolidColour(Snapshot(videoControl, 47.397742, -8.545594, 488.5), 8);
+                // The geotagged image is saved as a JPEG, the format that carries the tags, so the
+                // colours move a little.
+                string png = Snapshot(videoControl, 47.397742, -8.545594, 488.5);
+                Assert.False(File.Exists(png));
+                AssertSolidColour(Path.ChangeExtension(png, ".jpg"), 8);
             }
             finally
             {

@@ -185,9 +185,9 @@ namespace GD_VideoPlayer.gst_player
         }
 
         /// <summary>
-        /// Saves the most recent frame held by the appsink as a PNG. The extension is always
-        /// replaced with .png. The image is geotagged only when at least one of lat/lon/alt is
-        /// non-zero, so a fix at exactly 0,0,0 is saved without tags.
+        /// Saves the most recent frame held by the appsink as a PNG, its extension replaced with
+        /// .png. The image is geotagged, and saved as a .jpg instead, only when at least one of
+        /// lat/lon/alt is non-zero, so a fix at exactly 0,0,0 is saved without tags.
         /// </summary>
         public void TakeSnapshot(string fileName, double lat = 0, double lon = 0, double alt = 0)
         {
@@ -277,7 +277,9 @@ namespace GD_VideoPlayer.gst_player
                             {
                                 using (Image geoTaggedImage = (Bitmap)Geotag(bmp, lat, lon, alt))
                                 {
-                                    geoTaggedImage.Save(Path.ChangeExtension(fileName, ".png"), ImageFormat.Png);
+                                    // The PNG encoder drops the GPS property items, so the tagged
+                                    // image is kept as the JPEG that Geotag made.
+                                    geoTaggedImage.Save(Path.ChangeExtension(fileName, ".jpg"), ImageFormat.Jpeg);
                                 }
                             }
                             else
@@ -465,6 +467,12 @@ namespace GD_VideoPlayer.gst_player
                 longDirection = 'W';
                 lng = -lng; // Convert to absolute value
             }
+            byte altitudeRef = 0;
+            if (alt < 0)
+            {
+                altitudeRef = 1; // Below sea level
+                alt = -alt;
+            }
 
             // The metadata is attached to an image decoded from a JPEG stream. The stream stays
             // open because the returned image is read from it.
@@ -482,8 +490,9 @@ namespace GD_VideoPlayer.gst_player
             AddProperty(tagged_img, 0x3, 0x2, new byte[] { (byte)longDirection, 0x00 });
             AddProperty(tagged_img, 0x4, 0x5, ConvertToRationalTriplet(lng));
             // Altitude is stored as a rational with denominator 1000, so it keeps millimetre
-            // steps. For example, 123.4567 becomes 123457/1000. A negative altitude does not fit
-            // the unsigned numerator.
+            // steps. For example, 123.4567 becomes 123457/1000. The sign goes into the altitude
+            // reference, as the unsigned numerator can't hold it.
+            AddProperty(tagged_img, 0x5, 0x1, new byte[] { altitudeRef });
             AddProperty(tagged_img, 0x6, 0x5, ConvertToRational(alt, 1000));
             DateTime date = DateTime.Now;
             string dateTime = date.ToString("yyyy:MM:dd HH:mm:ss");
@@ -589,10 +598,12 @@ namespace GD_VideoPlayer.gst_player
 
         /// <summary>
         /// Logs the pipeline state five times a second for about 5 seconds (25 × 200 ms) on a
-        /// background thread. It stops early if the pipeline is cleared.
+        /// background thread. It stops early if the pipeline is cleared, and holds its own
+        /// reference, so a pipeline released meanwhile is still there to be asked.
         /// </summary>
         private void StartStateWatcher()
         {
+            Gst.Element pipeline = (Gst.Element)_pipeline.Ref();
             new System.Threading.Thread(() =>
             {
                 try
@@ -604,7 +615,7 @@ namespace GD_VideoPlayer.gst_player
 
                         Gst.State cur, pending;
                         // The timeout is given in nanoseconds: 50·1000·1000 ns = 50 ms.
-                        var r = _pipeline.GetState(out cur, out pending, 50 * 1000 * 1000); // 50ms
+                        var r = pipeline.GetState(out cur, out pending, 50 * 1000 * 1000); // 50ms
                         Dbg.WriteLine($"[STATE] GetState ret={r} cur={cur} pending={pending}");
                         System.Threading.Thread.Sleep(200);
                     }
@@ -612,6 +623,10 @@ namespace GD_VideoPlayer.gst_player
                 catch (Exception ex)
                 {
                     Dbg.WriteLine("[STATE] watcher exception: " + ex);
+                }
+                finally
+                {
+                    pipeline.Unref();
                 }
             })
             { IsBackground = true, Name = "GstStateWatcher" }.Start();

@@ -102,7 +102,7 @@ namespace GD_VideoPlayer.gst_player
         {
             string pip = readPipelineConfig();
             // The pipeline text is matched with spaces removed, so "name = overlay" also counts as
-            // defining an overlay element. Reinit matches without removing spaces.
+            // defining an overlay element. Reinit matches the same way.
             if (!pip.Replace(" ", "").Contains("name=overlay") )
             {
                 OverlayDefined = false;
@@ -122,8 +122,7 @@ namespace GD_VideoPlayer.gst_player
 
         /// <summary>
         /// This releases the current pipeline and then loads the given one, or reads pipeline.cfg
-        /// again when the argument is empty. OverlayDefined is only ever cleared here, never set
-        /// back to true.
+        /// again when the argument is empty. OverlayDefined follows the pipeline loaded.
         /// </summary>
         public void Reinit(string pipeline = "")
         {
@@ -134,18 +133,12 @@ namespace GD_VideoPlayer.gst_player
             if (String.IsNullOrEmpty(pipeline))
             {
                 string pip = readPipelineConfig();
-                if (!pip.Contains("name=overlay"))
-                {
-                    OverlayDefined = false;
-                }
+                OverlayDefined = pip.Replace(" ", "").Contains("name=overlay");
                 gstDecoder.SetPipeline(pip, false);
             }
             else
             {
-                if (!pipeline.Contains("name=overlay"))
-                {
-                    OverlayDefined = false;
-                }
+                OverlayDefined = pipeline.Replace(" ", "").Contains("name=overlay");
                 gstDecoder.SetPipeline(pipeline, false);
             }
         }
@@ -182,6 +175,8 @@ namespace GD_VideoPlayer.gst_player
                     }
                 };
                 timer.Enabled = true;
+                // The timer is stopped with the control, so it no longer touches the decoder.
+                this.Disposed += (s, e) => timer.Dispose();
             }
         }
 
