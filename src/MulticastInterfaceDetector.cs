@@ -9,7 +9,7 @@ public static class MulticastInterfaceDetector
     // Linux hands a socket bound to the wildcard the datagrams of every group joined on the host,
     // on any adapter and by any socket, while IP_MULTICAST_ALL is on, as it is by default. Among
     // sockets that share the port through SO_REUSEPORT, which ReuseAddress also sets there, it
-    // gives each datagram to one of them, whichever group and adapter that one joined.
+    // can hand a datagram to one of them alone, whatever adapter that one joined on.
     private const int IPPROTO_IP = 0;
     private const int IP_MULTICAST_ALL = 49;
     private const int SOL_SOCKET = 1;
