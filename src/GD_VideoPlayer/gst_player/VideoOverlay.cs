@@ -148,7 +148,6 @@ namespace GD_VideoPlayer.gst_player
         /// </summary>
         private void DrawTextLine(string textLine, int X, int Y, int fontSize, Color? textColor = null)
         {
-            var svgElementCollection = svgGroup.Children;
             SvgText svgText = new SvgText(textLine);
             svgText.Stroke = new SvgColourServer(Color.Black);
             svgText.Fill = new SvgColourServer(textColor.HasValue ? textColor.Value : Color.White);
@@ -158,7 +157,7 @@ namespace GD_VideoPlayer.gst_player
             svgText.StrokeWidth = 1;
             svgText.X.Add(X);
             svgText.Y.Add(Y);
-            svgElementCollection.Add(svgText);
+            svgGroup.Children.Add(svgText);
         }
 
         private void DrawHorizonOverlay(float roll, float pitch, float yaw, Color? color = null)
@@ -177,7 +176,6 @@ namespace GD_VideoPlayer.gst_player
             Point p2 = Helpers.RotatePoint(new Point(xPivot - 60, yPivot), new Point(xPivot, yPivot), -roll);
             Point p3 = Helpers.RotatePoint(new Point(xPivot + 60, yPivot), new Point(xPivot, yPivot), -roll);
             Point p4 = Helpers.RotatePoint(new Point(xPivot + gaugeWidth, yPivot), new Point(xPivot, yPivot), -roll);
-            var svgElementCollection = svgGroup.Children;
             SvgLine svgLine = new SvgLine()
             {
                 StartX = p1.X,
@@ -188,8 +186,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.StrokeWidth = 3;
-            svgElementCollection.Add(svgLine);
-            var svgElementCollection2 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine);
             SvgLine svgLine2 = new SvgLine()
             {
                 StartX = p3.X,
@@ -200,7 +197,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine2.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine2.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine2.StrokeWidth = 3;
-            svgElementCollection2.Add(svgLine2);
+            svgGroup.Children.Add(svgLine2);
         }
 
         private void DrawAltimeter(float value, int fontsize, Color? color = null)
@@ -212,7 +209,6 @@ namespace GD_VideoPlayer.gst_player
             int rectangleHeight = frameWidth / 8;
             int xCenter = frameWidth / 2;
             int yCenter = frameHeight / 2;
-            var svgElementCollection = svgGroup.Children;
             SvgLine svgLine = new SvgLine()
             {
                 StartX = xCenter + rectangleWidth,
@@ -223,8 +219,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.StrokeWidth = 3;
-            svgElementCollection.Add(svgLine);
-            var svgElementCollection2 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine);
             SvgLine svgLine2 = new SvgLine()
             {
                 StartX = xCenter + rectangleWidth,
@@ -235,8 +230,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine2.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine2.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine2.StrokeWidth = 3;
-            svgElementCollection2.Add(svgLine2);
-            var svgElementCollection3 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine2);
             SvgLine svgLine3 = new SvgLine()
             {
                 StartX = xCenter + rectangleWidth,
@@ -247,8 +241,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine3.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine3.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine3.StrokeWidth = 3;
-            svgElementCollection3.Add(svgLine3);
-            var svgElementCollection4 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine3);
             SvgLine svgLine4 = new SvgLine()
             {
                 StartX = xCenter + rectangleWidth - 10,
@@ -258,8 +251,8 @@ namespace GD_VideoPlayer.gst_player
             };
             svgLine4.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine4.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
-            svgLine4.StrokeWidth = 2;
-            svgElementCollection4.Add(svgLine4);
+            svgLine4.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgLine4);
 
             DrawTextLine(value.ToString("0.00").Replace(",", "."), xCenter + rectangleWidth + 100, yCenter + 10, fontsize, Color.White);
 
@@ -283,36 +276,34 @@ namespace GD_VideoPlayer.gst_player
                 // for negative values because C# remainder keeps the sign and -5 % 5 is 0.
                 if ((i % 5) == 0)
                 {
-                    var svgElementCollection5 = svgGroup.Children;
                     SvgLine svgLine5 = new SvgLine()
                     {
-                        StartX = (float)x0,
-                        StartY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2),
-                        EndX = (float)x0 + 40,
-                        EndY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2)
+                        StartX = x0,
+                        StartY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2,
+                        EndX = x0 + 40,
+                        EndY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2
                     };
                     svgLine5.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.StrokeWidth = 1;
-                    svgElementCollection5.Add(svgLine5);
+                    svgGroup.Children.Add(svgLine5);
                     // The labels use a fixed 22 px font, independent of the frame-scaled fontSize,
                     // and are right-aligned to five characters.
                     DrawTextLine(String.Format("{0,5}", i), (int)x0 + 50, (int)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2) + 5, 22, Color.White);
                 }
                 else
                 {
-                    var svgElementCollection5 = svgGroup.Children;
                     SvgLine svgLine5 = new SvgLine()
                     {
-                        StartX = (float)x0,
-                        StartY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2),
-                        EndX = (float)x0 + 20,
-                        EndY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2)
+                        StartX = x0,
+                        StartY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2,
+                        EndX = x0 + 20,
+                        EndY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2
                     };
                     svgLine5.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.StrokeWidth = 1;
-                    svgElementCollection5.Add(svgLine5);
+                    svgGroup.Children.Add(svgLine5);
                 }
             }
         }
@@ -323,7 +314,6 @@ namespace GD_VideoPlayer.gst_player
             int rectangleHeight = frameWidth / 8;
             int xCenter = frameWidth / 2;
             int yCenter = frameHeight / 2;
-            var svgElementCollection = svgGroup.Children;
             SvgLine svgLine = new SvgLine()
             {
                 StartX = xCenter - rectangleWidth,
@@ -334,8 +324,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.StrokeWidth = 3;
-            svgElementCollection.Add(svgLine);
-            var svgElementCollection2 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine);
             SvgLine svgLine2 = new SvgLine()
             {
                 StartX = xCenter - rectangleWidth,
@@ -346,8 +335,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine2.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine2.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine2.StrokeWidth = 3;
-            svgElementCollection2.Add(svgLine2);
-            var svgElementCollection3 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine2);
             SvgLine svgLine3 = new SvgLine()
             {
                 StartX = xCenter - rectangleWidth,
@@ -358,8 +346,7 @@ namespace GD_VideoPlayer.gst_player
             svgLine3.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine3.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine3.StrokeWidth = 3;
-            svgElementCollection3.Add(svgLine3);
-            var svgElementCollection4 = svgGroup.Children;
+            svgGroup.Children.Add(svgLine3);
             SvgLine svgLine4 = new SvgLine()
             {
                 StartX = xCenter - rectangleWidth + 10,
@@ -369,8 +356,8 @@ namespace GD_VideoPlayer.gst_player
             };
             svgLine4.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine4.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
-            svgLine4.StrokeWidth = 2;
-            svgElementCollection4.Add(svgLine4);
+            svgLine4.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgLine4);
 
             DrawTextLine(value.ToString("0.0").Replace(",", "."), xCenter - rectangleWidth - 150, yCenter + 10, fontsize, Color.White);
 
@@ -390,34 +377,32 @@ namespace GD_VideoPlayer.gst_player
             {
                 if ((i % 5) == 0)
                 {
-                    var svgElementCollection5 = svgGroup.Children;
                     SvgLine svgLine5 = new SvgLine()
                     {
-                        StartX = (float)x0,
-                        StartY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2),
-                        EndX = (float)x0 - 40,
-                        EndY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2)
+                        StartX = x0,
+                        StartY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2,
+                        EndX = x0 - 40,
+                        EndY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2
                     };
                     svgLine5.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.StrokeWidth = 1;
-                    svgElementCollection5.Add(svgLine5);
+                    svgGroup.Children.Add(svgLine5);
                     DrawTextLine(String.Format("{0,5}", i), (int)x0 - 70, (int)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2) + 5, 22, Color.White);
                 }
                 else
                 {
-                    var svgElementCollection5 = svgGroup.Children;
                     SvgLine svgLine5 = new SvgLine()
                     {
-                        StartX = (float)x0,
-                        StartY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2),
-                        EndX = (float)x0 - 20,
-                        EndY = (float)(upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2)
+                        StartX = x0,
+                        StartY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2,
+                        EndX = x0 - 20,
+                        EndY = upperY - (pxPerLine * (i - indicatorCurrentPosition)) + rectangleHeight * 2
                     };
                     svgLine5.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
                     svgLine5.StrokeWidth = 1;
-                    svgElementCollection5.Add(svgLine5);
+                    svgGroup.Children.Add(svgLine5);
                 }
             }
         }
@@ -428,7 +413,6 @@ namespace GD_VideoPlayer.gst_player
             int xCenter = frameWidth / 2;
             int yCenter = frameHeight / 2;
 
-            var svgElementCollection = svgGroup.Children;
             SvgLine svgLine = new SvgLine()
             {
                 StartX = xCenter,
@@ -438,10 +422,9 @@ namespace GD_VideoPlayer.gst_player
             };
             svgLine.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgLine.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
-            svgLine.StrokeWidth = 2;
-            svgElementCollection.Add(svgLine);
+            svgLine.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgLine);
 
-            var svgElementCollection2 = svgGroup.Children;
             SvgLine svgLine2 = new SvgLine()
             {
                 StartX = xCenter - size,
@@ -451,8 +434,8 @@ namespace GD_VideoPlayer.gst_player
             };
             svgLine2.Fill = new SvgColourServer(Color.White);
             svgLine2.Stroke = new SvgColourServer(Color.White);
-            svgLine2.StrokeWidth = 2;
-            svgElementCollection2.Add(svgLine2);
+            svgLine2.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgLine2);
         }
 
         private void DrawTrackerRectangle(int x, int y)
@@ -465,20 +448,19 @@ namespace GD_VideoPlayer.gst_player
             }
             int rectangleSize = 32;
 
-            var svgElementCollection = svgGroup.Children;
-            // The box is centred on (x, y): rectangleSize is half of the fixed 64 px width and
-            // height.
+            // The box is centred on (x, y): rectangleSize is half of TRACKER_ICON_SIZE, the fixed
+            // 64 px width and height.
             SvgRectangle svgRectangle = new SvgRectangle()
             {
                 X = x - rectangleSize,
                 Y = y - rectangleSize,
-                Width = 64,
-                Height = 64
+                Width = TRACKER_ICON_SIZE,
+                Height = TRACKER_ICON_SIZE
             };
             svgRectangle.Fill = new SvgColourServer(System.Drawing.Color.Transparent);
             svgRectangle.Stroke = new SvgColourServer(System.Drawing.Color.Yellow);
-            svgRectangle.StrokeWidth = 2;
-            svgElementCollection.Add(svgRectangle);
+            svgRectangle.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgRectangle);
         }
 
         private void DrawVerticalNeedle(float needlePosition, int minMapY = -50, int maxMapY = 50, Color? color = null)
@@ -489,7 +471,6 @@ namespace GD_VideoPlayer.gst_player
             int xLeft = 1;
             int yCenter = frameHeight / 2;
 
-            var svgElementCollection = svgGroup.Children;
             SvgRectangle svgRectangle = new SvgRectangle()
             {
                 X = xLeft,
@@ -499,10 +480,9 @@ namespace GD_VideoPlayer.gst_player
             };
             svgRectangle.Fill = new SvgColourServer(System.Drawing.Color.Transparent);
             svgRectangle.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
-            svgRectangle.StrokeWidth = 2;
-            svgElementCollection.Add(svgRectangle);
+            svgRectangle.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgRectangle);
 
-            var svgElementCollection2 = svgGroup.Children;
             SvgLine svgLine = new SvgLine()
             {
                 StartX = xLeft,
@@ -512,8 +492,8 @@ namespace GD_VideoPlayer.gst_player
             };
             svgLine.Fill = new SvgColourServer(System.Drawing.Color.Transparent);
             svgLine.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
-            svgLine.StrokeWidth = 2;
-            svgElementCollection2.Add(svgLine);
+            svgLine.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgLine);
 
             // Values are clamped before mapping, so out-of-range pitch pins the dot to the bar end
             // instead of drawing it off the gauge. Example: with frameHeight 720 the bar spans
@@ -522,7 +502,6 @@ namespace GD_VideoPlayer.gst_player
             if (needlePosition < minMapY) needlePosition = minMapY;
             int needleY = (int)Helpers.map(needlePosition, minMapY, maxMapY, yCenter - rectangleHeight, yCenter + rectangleHeight);
 
-            var svgElementCollection3 = svgGroup.Children;
             SvgCircle svgCircle = new SvgCircle()
             {
                 CenterX = xLeft + rectangleWidth,
@@ -531,7 +510,7 @@ namespace GD_VideoPlayer.gst_player
             };
             svgCircle.Fill = new SvgColourServer(color.HasValue ? color.Value : Color.White);
             svgCircle.Stroke = new SvgColourServer(color.HasValue ? color.Value : Color.White);
-            svgElementCollection3.Add(svgCircle);
+            svgGroup.Children.Add(svgCircle);
         }
 
         private void DrawHorizontalNeedle(float needlePosition, int minMapX = -180, int maxMapX = 180, Color? color = null)
@@ -564,7 +543,6 @@ namespace GD_VideoPlayer.gst_player
             // rectangleHeight is 5 and the bar top is at y=709.
             int yBottom = frameHeight - 1 - rectangleHeight * 2;
 
-            var svgElementCollection = svgGroup.Children;
             SvgRectangle svgRectangle = new SvgRectangle()
             {
                 X = xCenter - rectangleWidth,
@@ -574,8 +552,8 @@ namespace GD_VideoPlayer.gst_player
             };
             svgRectangle.Fill = new SvgColourServer(System.Drawing.Color.Transparent);
             svgRectangle.Stroke = new SvgColourServer(rectangleColor);
-            svgRectangle.StrokeWidth = 2;
-            svgElementCollection.Add(svgRectangle);
+            svgRectangle.StrokeWidth = STROKE_WIDTH;
+            svgGroup.Children.Add(svgRectangle);
 
             // Clamping keeps the dot inside the bar. Example: with frameWidth 1280 the bar spans
             // 320..960, so 90 degrees maps to x=800.
@@ -583,7 +561,6 @@ namespace GD_VideoPlayer.gst_player
             if (needlePosition < minMapX) needlePosition = minMapX;
             int needleX = (int)Helpers.map(needlePosition, minMapX, maxMapX, xCenter - rectangleWidth, xCenter + rectangleWidth);
 
-            var svgElementCollection3 = svgGroup.Children;
             SvgCircle svgCircle = new SvgCircle()
             {
                 CenterX = needleX,
@@ -592,7 +569,7 @@ namespace GD_VideoPlayer.gst_player
             };
             svgCircle.Fill = new SvgColourServer(rectangleColor);
             svgCircle.Stroke = new SvgColourServer(rectangleColor);
-            svgElementCollection3.Add(svgCircle);
+            svgGroup.Children.Add(svgCircle);
         }
     }
 }
