@@ -145,10 +145,10 @@ namespace GD_VideoPlayer.gst_player
         }
 
         /// <summary>
-        /// GStreamer video pipeline mananger
+        /// GStreamer video pipeline manager
         /// </summary>
-        /// <param name="renderSurfaceHandler">handle of the window the video is rendered into</param>
-        public GstDecoder(string gstPipeline, IntPtr renderSurfaceHandler)
+        /// <param name="renderSurfaceHandle">handle of the window the video is rendered into</param>
+        public GstDecoder(string gstPipeline, IntPtr renderSurfaceHandle)
         {
             try
             {
@@ -168,7 +168,7 @@ namespace GD_VideoPlayer.gst_player
                 System.Windows.Forms.MessageBox.Show(String.Format("Gstreamer Init Exception: {0}", ex));
                 return;
             }
-            this.WindowHandle = renderSurfaceHandler;
+            this.WindowHandle = renderSurfaceHandle;
             this.InitializeOutputBuffer();
             this.IsInitialized = true;
             SetPipeline(gstPipeline, true);
@@ -275,7 +275,7 @@ namespace GD_VideoPlayer.gst_player
 
                             if (lat != 0 || lon != 0 || alt != 0)
                             {
-                                using (Image geoTaggedImage = (Bitmap)Geotag(bmp, lat, lon, alt))
+                                using (Image geoTaggedImage = Geotag(bmp, lat, lon, alt))
                                 {
                                     // The PNG encoder drops the GPS property items, so the tagged
                                     // image is kept as the JPEG that Geotag made.
@@ -484,22 +484,22 @@ namespace GD_VideoPlayer.gst_player
 
             // AddProperty reuses an existing property item as a template, or makes a blank one
             // when the image read back from the stream carries none.
-            AddProperty(tagged_img, 0x0, 0x1, new byte[] { 0x2, 0x3, 0x0, 0x0 });
-            AddProperty(tagged_img, 0x1, 0x2, new byte[] { (byte)latDirection, 0x00 });
-            AddProperty(tagged_img, 0x2, 0x5, ConvertToRationalTriplet(lat));
-            AddProperty(tagged_img, 0x3, 0x2, new byte[] { (byte)longDirection, 0x00 });
-            AddProperty(tagged_img, 0x4, 0x5, ConvertToRationalTriplet(lng));
+            AddProperty(tagged_img, 0x0, VideoControl.ExifTagTypes.BYTE, new byte[] { 0x2, 0x3, 0x0, 0x0 });
+            AddProperty(tagged_img, 0x1, VideoControl.ExifTagTypes.ASCII, new byte[] { (byte)latDirection, 0x00 });
+            AddProperty(tagged_img, 0x2, VideoControl.ExifTagTypes.RATIONAL, ConvertToRationalTriplet(lat));
+            AddProperty(tagged_img, 0x3, VideoControl.ExifTagTypes.ASCII, new byte[] { (byte)longDirection, 0x00 });
+            AddProperty(tagged_img, 0x4, VideoControl.ExifTagTypes.RATIONAL, ConvertToRationalTriplet(lng));
             // Altitude is stored as a rational with denominator 1000, so it keeps millimetre
             // steps. For example, 123.4567 becomes 123457/1000. The sign goes into the altitude
             // reference, as the unsigned numerator can't hold it.
-            AddProperty(tagged_img, 0x5, 0x1, new byte[] { altitudeRef });
-            AddProperty(tagged_img, 0x6, 0x5, ConvertToRational(alt, 1000));
+            AddProperty(tagged_img, 0x5, VideoControl.ExifTagTypes.BYTE, new byte[] { altitudeRef });
+            AddProperty(tagged_img, 0x6, VideoControl.ExifTagTypes.RATIONAL, ConvertToRational(alt, 1000));
             DateTime date = DateTime.Now;
             string dateTime = date.ToString("yyyy:MM:dd HH:mm:ss");
             // ASCII values are null-terminated, so one zero byte is appended after the text.
-            AddProperty(tagged_img, 0x9003, 0x2, Encoding.ASCII.GetBytes(dateTime).Concat(new byte[1]).ToArray());
-            AddProperty(tagged_img, 0x010F, 0x2, Encoding.ASCII.GetBytes("dranerel").Concat(new byte[1]).ToArray());
-            AddProperty(tagged_img, 0x0110, 0x2, Encoding.ASCII.GetBytes("videoplayer").Concat(new byte[1]).ToArray());
+            AddProperty(tagged_img, 0x9003, VideoControl.ExifTagTypes.ASCII, Encoding.ASCII.GetBytes(dateTime).Concat(new byte[1]).ToArray());
+            AddProperty(tagged_img, 0x010F, VideoControl.ExifTagTypes.ASCII, Encoding.ASCII.GetBytes("dranerel").Concat(new byte[1]).ToArray());
+            AddProperty(tagged_img, 0x0110, VideoControl.ExifTagTypes.ASCII, Encoding.ASCII.GetBytes("videoplayer").Concat(new byte[1]).ToArray());
 
             return tagged_img;
         }
@@ -546,13 +546,13 @@ namespace GD_VideoPlayer.gst_player
         /// from a stream has none). Its fields are overwritten and it is stored under the new id.
         /// The id, type, length and value must all be set together.
         /// </summary>
-        private static void AddProperty(System.Drawing.Image img, int id, short type, byte[] value)
+        private static void AddProperty(System.Drawing.Image img, int id, VideoControl.ExifTagTypes type, byte[] value)
         {
             PropertyItem propItem = img.PropertyItems.Length > 0
                 ? img.PropertyItems[0]
                 : (PropertyItem)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(PropertyItem));
             propItem.Id = id;
-            propItem.Type = type;
+            propItem.Type = (short)type;
             propItem.Len = value.Length;
             propItem.Value = value;
             img.SetPropertyItem(propItem);
@@ -731,11 +731,11 @@ namespace GD_VideoPlayer.gst_player
                 System.IO.Directory.CreateDirectory(idleDir);
                 string idlePath = System.IO.Path.Combine(idleDir, "idle_recording.ts");
 
-                ((GLib.Object)_recFileSink).SetProperty("location", new GLib.Value(idlePath));
+                _recFileSink.SetProperty("location", new GLib.Value(idlePath));
                 Dbg.WriteLine("[REC-KICK] idle location=" + idlePath);
 
                 // close branch valve (drop)
-                ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(true));
+                _recValve.SetProperty("drop", new GLib.Value(true));
                 Dbg.WriteLine("[REC-KICK] drop=true");
 
                 // reset filesink
@@ -746,10 +746,10 @@ namespace GD_VideoPlayer.gst_player
                 Dbg.WriteLine("[REC-KICK] recfilesink SetState(PLAYING) -> " + r2.ToString());
 
                 // open briefly, then close again
-                ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(false));
+                _recValve.SetProperty("drop", new GLib.Value(false));
                 Dbg.WriteLine("[REC-KICK] drop=false (briefly)");
 
-                ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(true));
+                _recValve.SetProperty("drop", new GLib.Value(true));
                 Dbg.WriteLine("[REC-KICK] drop=true (stop)");
 
                 Dbg.WriteLine("[REC-KICK] Kick done.");
@@ -968,7 +968,7 @@ namespace GD_VideoPlayer.gst_player
                 // RecordEnable.
                 if (_recValve != null)
                 {
-                    ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(true)); // close by default
+                    _recValve.SetProperty("drop", new GLib.Value(true)); // close by default
                     Dbg.WriteLine("[REC] recvalve.drop=true (initial, not recording)");
                 }
 
@@ -981,7 +981,7 @@ namespace GD_VideoPlayer.gst_player
                     System.IO.Directory.CreateDirectory(idleDir);
                     string idlePath = System.IO.Path.Combine(idleDir, "idle_recording.ts");
 
-                    ((GLib.Object)_recFileSink).SetProperty("location", new GLib.Value(idlePath));
+                    _recFileSink.SetProperty("location", new GLib.Value(idlePath));
                     Dbg.WriteLine("[REC] recfilesink.location set to idle file: " + idlePath);
                 }
             }
@@ -1080,7 +1080,7 @@ namespace GD_VideoPlayer.gst_player
                 Dbg.WriteLine("[REC] RecordEnable: path=" + path);
 
                 // 1) close valve first (stop data to file branch)
-                ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(true));
+                _recValve.SetProperty("drop", new GLib.Value(true));
                 Dbg.WriteLine("[REC] RecordEnable: recvalve.drop=true (pause)");
 
                 // 2) reset filesink to NULL
@@ -1088,7 +1088,7 @@ namespace GD_VideoPlayer.gst_player
                 Dbg.WriteLine("[REC] RecordEnable: recfilesink SetState(NULL) -> " + r1.ToString());
 
                 // 3) set new location while NULL
-                ((GLib.Object)_recFileSink).SetProperty("location", new GLib.Value(path));
+                _recFileSink.SetProperty("location", new GLib.Value(path));
                 Dbg.WriteLine("[REC] RecordEnable: recfilesink.location set");
 
                 // 4) start filesink
@@ -1096,7 +1096,7 @@ namespace GD_VideoPlayer.gst_player
                 Dbg.WriteLine("[REC] RecordEnable: recfilesink SetState(PLAYING) -> " + r2.ToString());
 
                 // 5) open valve (start writes)
-                ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(false));
+                _recValve.SetProperty("drop", new GLib.Value(false));
                 Dbg.WriteLine("[REC] RecordEnable: recvalve.drop=false (writing)");
 
                 _currentRecordPath = path;
@@ -1138,7 +1138,7 @@ namespace GD_VideoPlayer.gst_player
                 }
 
                 // 1) close valve (stop writing)
-                ((GLib.Object)_recValve).SetProperty("drop", new GLib.Value(true));
+                _recValve.SetProperty("drop", new GLib.Value(true));
                 Dbg.WriteLine("[REC] RecordDisable: recvalve.drop=true (stop writing)");
 
                 // 2) flush/close file safely
@@ -1155,7 +1155,7 @@ namespace GD_VideoPlayer.gst_player
                     System.IO.Directory.CreateDirectory(idleDir);
 
                     string idlePath = System.IO.Path.Combine(idleDir, "idle_recording.ts");
-                    ((GLib.Object)_recFileSink).SetProperty("location", new GLib.Value(idlePath));
+                    _recFileSink.SetProperty("location", new GLib.Value(idlePath));
                     Dbg.WriteLine("[REC] RecordDisable: recfilesink.location reset to idle file");
                 }
                 catch (Exception ex2)
@@ -1196,8 +1196,6 @@ namespace GD_VideoPlayer.gst_player
 
                         // Try common property names
                         var t = args.GetType();
-                        // The pad is read by property name through reflection, so no compile-time
-                        // dependency on the argument type is needed.
                         var pNewPad = t.GetProperty("NewPad");
                         if (pNewPad != null) pad = pNewPad.GetValue(args) as Gst.Pad;
 
