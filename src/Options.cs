@@ -18,7 +18,6 @@ public class Options
     [Value(0, Required = false, HelpText = "Path to .vpc config file.")]
     public string VpcFile { get; set; }
 
-    // ✅ Optional helper for cleaner conditional logic
     public bool HasValidVpcFile =>
         !string.IsNullOrWhiteSpace(VpcFile) &&
         System.IO.Path.GetExtension(VpcFile)
